@@ -1,3 +1,4 @@
+using MelveVo.Plugin.Payments.PayflowPro.Domain;
 using MelveVo.Plugin.Payments.PayflowPro.Models;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
@@ -43,7 +44,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
         private readonly ILogger _logger;
         private readonly PayflowProSettings _payflowProSettings;
         private bool _debugMode;
-        private readonly ZENDATRALogger _zendatraLogger;
+        private readonly ZENDATRALogger.ZENDATRALogger _zendatraLogger;
 
         #endregion
 
@@ -80,7 +81,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
             _logger = logger;
             _payflowProSettings = payflowProSettings;
             _debugMode = _payflowProSettings.showDebugInfo;
-            _zendatraLogger = new ZENDATRALogger(_debugMode);
+            _zendatraLogger = new ZENDATRALogger.ZENDATRALogger(_debugMode);
         }
 
         #endregion
@@ -163,7 +164,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                 var store = await _storeContext.GetCurrentStoreAsync();
                 storeId = store.Id;
 
-                await _genericAttributeService.SaveAttributeAsync(currentCustomer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, storeId);
+                await _genericAttributeService.SaveAttributeAsync(currentCustomer, NopCustomerDefaults.SelectedPaymentMethodAttribute, PayflowProDefaults.SystemName, storeId);
 
                 var processPaymentRequest = new ProcessPaymentRequest();
 
@@ -172,7 +173,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
 
                 var currentCustomer2 = await _workContext.GetCurrentCustomerAsync();
                 processPaymentRequest.CustomerId = currentCustomer2.Id;
-                processPaymentRequest.PaymentMethodSystemName = PluginLog.SystemName;
+                processPaymentRequest.PaymentMethodSystemName = PayflowProDefaults.SystemName;
                 processPaymentRequest.OrderGuid = orderGuid;
 
                 var placeOrderResult = await _orderProcessingService.PlaceOrderAsync(processPaymentRequest);
@@ -243,7 +244,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                 {
                     NopOrder order = null;
 
-                    if (_payflowProSettings.CreateOrderMode == CreateOrderMode.Success)
+                    if (_payflowProSettings.CreateOrderMode == CreateOrderMode.BeforePayment)
                     {
                         order = await _orderService.GetOrderByGuidAsync(myOrderGuid);
                     }
@@ -368,7 +369,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
         /// <returns></returns>
         public async Task<IActionResult> ReturnHandler(IpnModel model)
         {
-            var pluginDescriptor = await _paymentPluginManager.LoadPluginBySystemNameAsync(PluginLog.SystemName)
+            var pluginDescriptor = await _paymentPluginManager.LoadPluginBySystemNameAsync(PayflowProDefaults.SystemName)
                 ?? throw new NopException("Payflow Pro module cannot be loaded");
 
             if (!(pluginDescriptor is PayflowProProcessor) || !_paymentPluginManager.IsPluginActive(pluginDescriptor))

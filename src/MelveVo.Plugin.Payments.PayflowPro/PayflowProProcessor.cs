@@ -167,7 +167,7 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
         // request parameters
         var requestArray = new NameValueCollection
                 {
-                    { "TRXTYPE", _PayflowProSettings.TransactMode == TransactMode.AuthorizeAndCapture ? "A" : "S" },
+                    { "TRXTYPE", _PayflowProSettings.TransactMode == TransactMode.AuthorizeAndCapture ? "S" : "A" },
                     { "AMT", orderAmount.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) },
                     { "CURRENCY", currency.CurrencyCode },
                     { "TENDER", "C" },
@@ -271,7 +271,7 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
 
         if (!string.IsNullOrWhiteSpace(secureTokenResponce.Error))
         {
-            param.Add("Error", secureTokenResponce.Error);
+            param.Add("errorMessage", secureTokenResponce.Error);
             checkoutUrl = QueryHelpers.AddQueryString(PayflowProDefaults.ErrorPagePath, param);
 
             if (_IsDebug) await Log($"{order.Id} received the error. {secureTokenResponce.Error}");

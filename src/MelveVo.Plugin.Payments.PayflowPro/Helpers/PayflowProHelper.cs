@@ -61,7 +61,7 @@ public class PayflowProHelper
     public static async Task<PayflowProResponce> PayflowProCallAsync(string nameofmethod, NameValueCollection requestArraySmall, PayflowProSettings payflowProSettings)
     {
         var payflowProResponce = new PayflowProResponce();
-        var logger = new ZENDATRALogger(payflowProSettings.showDebugInfo);
+        var logger = new ZENDATRALogger.ZENDATRALogger(payflowProSettings.showDebugInfo);
         StringBuilder logVariable = new StringBuilder();
 
         var nameValueCollection = CreatePayflowProNameValueCollection(payflowProSettings);

@@ -40,7 +40,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
         private readonly TestDataPlugin testDataPlugin;
 
         private bool DEBUG;
-        private readonly FNSLogger logger;
+        private readonly ZENDATRALogger.ZENDATRALogger logger;
 
         public PayflowProPaymentSettingsController(ISettingService settingService,
             IPermissionService permissionService,
@@ -63,7 +63,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
 
             //logger
             DEBUG = false;
-            logger = new FNSLogger(DEBUG);
+            logger = new ZENDATRALogger.ZENDATRALogger(DEBUG);
         }
         #region Testing
          
