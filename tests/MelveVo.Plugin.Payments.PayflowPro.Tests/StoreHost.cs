@@ -18,14 +18,16 @@ public sealed class StoreHost : IDisposable
 
     public HttpClient Client { get; }
 
-    public StoreHost()
+    public StoreHost(bool install = true)
     {
         _factory.UseKestrel(options => options.Listen(IPAddress.Loopback, 0));
         _factory.StartServer();
         var address = _factory.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
-        Client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false, BaseAddress = new Uri(address) });
+        Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { BaseAddress = new Uri(address) };
         PayflowProDefaults.GetwayUrlLive = PayflowProDefaults.GetwayUrlSanbox = new Uri(Client.BaseAddress, "/payflow/api").ToString();
         PayflowProDefaults.PayFlowLink = new Uri(Client.BaseAddress, "/payflow/link").ToString();
+        if (install)
+            Client.PostAsync("/Admin/Plugin/Install", null).Wait();
     }
 
     public async Task<T> ResolveAsync<T>(Func<IServiceProvider, Task<T>> read)
@@ -48,10 +50,9 @@ public sealed class StoreHost : IDisposable
         return (address, await response.Content.ReadAsStringAsync());
     }
 
-    /// <summary>Installs the plugin and saves its configuration: these values, over working credentials, the order created before payment, a sale</summary>
+    /// <summary>Saves the configuration: these values, over working credentials, the order created before payment, a sale</summary>
     public async Task<string> ConfigureAsync(string query = "", params (string Key, string Value)[] values)
     {
-        await Client.PostAsync("/Admin/Plugin/Install", null);
         var form = new Dictionary<string, string>
         {
             ["Partner"] = "PayPal", ["Vendor"] = "melvevo", ["User"] = "melvevo", ["Password"] = "secret",
@@ -78,12 +79,14 @@ public sealed class StoreHost : IDisposable
     }
 
     /// <summary>Buys a product with the order created before payment: gives the hosted checkout's address</summary>
-    public async Task<string> ConfirmOrderAsync(int productId = 1)
+    public async Task<string> ConfirmOrderAsync()
     {
-        await Client.PostAsync("/Home/AddToCart", new FormUrlEncodedContent(new Dictionary<string, string> { ["productId"] = productId.ToString() }));
+        await AddToCartAsync(1);
         await Client.GetAsync("/Checkout");
         return (await Client.PostAsync("/Checkout/Confirm", null)).Headers.Location.ToString();
     }
+
+    public Task AddToCartAsync(int productId) => SendAsync("/Home/AddToCart", new Dictionary<string, string> { ["productId"] = productId.ToString() });
 
     public void Dispose()
     {

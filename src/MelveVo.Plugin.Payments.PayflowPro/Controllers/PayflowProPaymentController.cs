@@ -327,7 +327,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                         else
                         {
                             errorMessages.Add(string.Format(await _localizationService.GetResourceAsync("Payment.PayflowPro.Message.IncorrectAmount"), order.OrderTotal, myAmt));
-                            return (errorMessages, myOrderId);
+                            return (errorMessages, 0);
                         }
                     }
                 }
