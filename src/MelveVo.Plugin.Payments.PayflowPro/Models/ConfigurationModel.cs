@@ -1,4 +1,3 @@
-using Microsoft.AspNetCore.Mvc.ModelBinding.Validation;
 using Microsoft.AspNetCore.Mvc.Rendering;
 
 namespace MelveVo.Plugin.Payments.PayflowPro.Models;
@@ -27,12 +26,10 @@ public class ConfigurationModel
 
     public int TransactModeId { get; set; }
     public bool TransactModeId_OverrideForStore { get; set; }
-    [ValidateNever]
     public SelectList TransactModeValues { get; set; }
 
     public int CreateOrderModeId { get; set; }
     public bool CreateOrderModeId_OverrideForStore { get; set; }
-    [ValidateNever]
     public SelectList CreateOrderModeValues { get; set; }
 
     public bool SupportMultiCurrency { get; set; }
