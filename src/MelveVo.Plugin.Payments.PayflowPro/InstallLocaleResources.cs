@@ -17,6 +17,7 @@ public static class InstallLocaleResources
         ["Payment.PayflowPro.Message.OrderInactive"] = "The order could not be placed.",
         ["Payment.PayflowPro.Message.ReturnHandlerException"] = "An error occurred while the order was placed: {0}",
         ["Payment.PayflowPro.Message.UnexpectedResponse"] = "The payment was not completed: Payflow Pro returned no transaction result.",
+        ["Payment.PayflowPro.Message.NotConfirmed"] = "The payment was not completed: Payflow Pro did not confirm the transaction {0}.",
         ["Payment.PayflowPro.Message.OrderNotFound"] = "The order {0} was not found.",
         ["Payment.PayflowPro.Message.IncorrectAmount"] = "The amount paid does not match the order total. Order total: {0}, amount paid: {1}.",
         ["Payment.PayflowPro.Message.UnexpectedException"] = "An unexpected error occurred: {0}",

@@ -204,7 +204,10 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
 
             var country = await _countryService.GetCountryByAddressAsync(address);
             if (country is not null)
+            {
                 requestArray.Add("COUNTRY", country?.TwoLetterIsoCode);
+                requestArray.Add("BILLTOCOUNTRY", country?.TwoLetterIsoCode);
+            }
 
             var email = address.Email;
             if (string.IsNullOrWhiteSpace(email))
@@ -234,7 +237,6 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
             var country = await _countryService.GetCountryByAddressAsync(address);
             if (country is not null)
             {
-                requestArray.Add("BILLTOCOUNTRY", country?.TwoLetterIsoCode);
                 requestArray.Add("SHIPTOCOUNTRY", country?.TwoLetterIsoCode);
             }
                 
@@ -244,7 +246,7 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
             {
                 email = (await _customerService.GetCustomerByIdAsync(postProcessPaymentRequest.Order.CustomerId))?.Email;
             }
-            requestArray.Add("PhoneNum", email);
+            requestArray.Add("SHIPTOEMAIL", email);
         }
 
         var productIds = (await _orderService.GetOrderItemsAsync(order.Id)).Select(o => o.ProductId).ToArray();

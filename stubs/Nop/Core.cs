@@ -4,8 +4,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Stores;
 using Nop.Data;
+using Nop.Services.Directory;
 
 namespace Nop.Core
 {
@@ -62,12 +64,17 @@ namespace Nop.Core
     public interface IWorkContext
     {
         Task<Customer> GetCurrentCustomerAsync();
+
+        Task<Currency> GetWorkingCurrencyAsync();
     }
 
     /// <summary>Sign-in is not rebuilt: the store's first customer is the current one</summary>
-    public class WorkContext(IRepository<Customer> customers) : IWorkContext
+    public class WorkContext(IRepository<Customer> customers, ICurrencyService currencyService, CurrencySettings currencySettings) : IWorkContext
     {
         public Task<Customer> GetCurrentCustomerAsync() => Task.FromResult(customers.Table.First());
+
+        public async Task<Currency> GetWorkingCurrencyAsync() =>
+            await currencyService.GetCurrencyByIdAsync((await GetCurrentCustomerAsync()).CurrencyId ?? currencySettings.PrimaryStoreCurrencyId);
     }
 }
 

@@ -146,6 +146,7 @@ namespace Nop.Core.Domain.Orders
         public decimal OrderTotal { get; set; }
         public decimal RefundedAmount { get; set; }
         public string CustomerCurrencyCode { get; set; }
+        public decimal CurrencyRate { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public PaymentStatus PaymentStatus { get; set; }
         public string AuthorizationTransactionId { get; set; }

@@ -143,6 +143,7 @@ namespace Nop.Services.Orders
                     ShippingAddressId = customer.ShippingAddressId,
                     OrderTotal = orderTotal.Value,
                     CustomerCurrencyCode = currency.CurrencyCode,
+                    CurrencyRate = currency.Rate,
                     PaymentMethodSystemName = processPaymentRequest.PaymentMethodSystemName,
                     PaymentStatus = processPaymentResult.NewPaymentStatus
                 };

@@ -1,6 +1,7 @@
 // Stand-in for PayPal's Payflow Pro gateway: its name-value API (KEY[length]=value pairs) and its hosted checkout page
 // (Payflow Link). It checks the credentials, issues secure tokens and keeps their fields, approves the hosted payment as a
-// sale or an authorization, and answers capture (D), credit (C) and void (V) against the original PNREF and its amount.
+// sale or an authorization, answers capture (D), credit (C) and void (V) against the original PNREF and its amount, and
+// answers an inquiry (I) with the original's result, type, amount and USER1.
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -17,6 +18,7 @@ public class PayflowGateway
     {
         public string Type { get; init; }
         public decimal Amount { get; init; }
+        public string User1 { get; init; }
         public decimal Refunded { get; set; }
         public bool Closed { get; set; }
     }
@@ -106,11 +108,15 @@ public class PayflowGateway
             return Answer(0, "Approved", ("SECURETOKEN", secureToken), ("SECURETOKENID", secureTokenId));
         }
 
-        if (type is not ("D" or "C" or "V"))
+        if (type is not ("D" or "C" or "V" or "I"))
             return Answer(7, "Field format error: TRXTYPE");
 
         if (!_transactions.TryGetValue(fields.GetValueOrDefault("ORIGID") ?? string.Empty, out var original))
             return Answer(19, "Original transaction ID not found");
+
+        if (type == "I")
+            return Answer(0, "Approved", ("ORIGRESULT", "0"), ("TYPE", original.Type),
+                ("AMT", original.Amount.ToString("0.00", CultureInfo.InvariantCulture)), ("USER1", original.User1));
 
         switch (type)
         {
@@ -134,10 +140,10 @@ public class PayflowGateway
         return Approve(type, type == "V" || !hasAmount ? original.Amount : amount);
     }
 
-    private Dictionary<string, string> Approve(string type, decimal amount)
+    private Dictionary<string, string> Approve(string type, decimal amount, string user1 = null)
     {
         var pnref = NewId(12);
-        _transactions[pnref] = new Transaction { Type = type, Amount = amount };
+        _transactions[pnref] = new Transaction { Type = type, Amount = amount, User1 = user1 };
         return Answer(0, "Approved", ("PNREF", pnref), ("AUTHCODE", NewId(6)));
     }
 
@@ -183,7 +189,7 @@ public class PayflowGateway
             _secureTokens.Remove(form["SECURETOKEN"]);
             if (form["action"] != "pay")
                 return Results.Redirect(fields["CANCELURL"]);
-            answer = Approve(fields["TRXTYPE"], decimal.Parse(fields["AMT"], CultureInfo.InvariantCulture));
+            answer = Approve(fields["TRXTYPE"], decimal.Parse(fields["AMT"], CultureInfo.InvariantCulture), fields.GetValueOrDefault("USER1"));
         }
 
         answer["TYPE"] = fields["TRXTYPE"];

@@ -52,6 +52,13 @@ public class PayflowProPaymentViewComponent : ViewComponent
             var cart = await _shoppingCartService.GetShoppingCartAsync(await _workContext.GetCurrentCustomerAsync(), ShoppingCartType.ShoppingCart, (await _storeContext.GetCurrentStoreAsync()).Id);
             var (shoppingCartTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
             var currency = await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
+            var orderAmount = shoppingCartTotal.GetValueOrDefault();
+
+            if (_payflowProSettings.SupportMultiCurrency)
+            {
+                currency = await _workContext.GetWorkingCurrencyAsync();
+                orderAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(orderAmount, currency);
+            }
 
             //the order is placed with this GUID when the customer comes back from the hosted checkout
             var orderGuid = Guid.NewGuid();
@@ -61,7 +68,7 @@ public class PayflowProPaymentViewComponent : ViewComponent
             var requestArray = new NameValueCollection
             {
                 { "TRXTYPE", _payflowProSettings.TransactMode == TransactMode.AuthorizeAndCapture ? "S" : "A" },
-                { "AMT", shoppingCartTotal.GetValueOrDefault().ToString("0.00", CultureInfo.InvariantCulture) },
+                { "AMT", orderAmount.ToString("0.00", CultureInfo.InvariantCulture) },
                 { "CURRENCY", currency.CurrencyCode },
                 { "TENDER", "C" },
                 { "SECURETOKENID", Guid.NewGuid().ToString() },

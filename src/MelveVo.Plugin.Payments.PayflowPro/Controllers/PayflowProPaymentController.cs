@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Payments.PayflowPro.Domain;
+using MelveVo.Plugin.Payments.PayflowPro.Helpers;
 using MelveVo.Plugin.Payments.PayflowPro.Models;
 using Nop.Core;
 using Nop.Core.Domain.Customers;
@@ -12,6 +13,7 @@ using Nop.Services.Payments;
 using Nop.Web.Framework.Controllers;
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
 using System.Linq;
 using System.Text;
@@ -238,6 +240,15 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                     return (errorMessages, myOrderId);
                 }
 
+                //The gateway must confirm the transaction, its type, amount and order
+                var inquiry = await PayflowProHelper.PayflowProCallAsync("I", new NameValueCollection { { "TRXTYPE", "I" }, { "TENDER", "C" }, { "ORIGID", oPNRef } }, _payflowProSettings);
+                if (!string.IsNullOrWhiteSpace(inquiry.Error) || inquiry.ResponseValueCollection["ORIGRESULT"] != "0"
+                    || new[] { "TYPE", "AMT", "USER1" }.Any(key => inquiry.ResponseValueCollection[key] != GetValueBykey(key, parameters)))
+                {
+                    errorMessages.Add(string.Format(await _localizationService.GetResourceAsync("Payment.PayflowPro.Message.NotConfirmed"), oPNRef));
+                    return (errorMessages, myOrderId);
+                }
+
                 //Get your order identifier for your system 
                 var temp = GetValueBykey("USER1", parameters);
                 if (Guid.TryParse(temp, out var myOrderGuid))
@@ -272,7 +283,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                         //Order Amount is Correct?
                         var myAmt = GetValueBykey("AMT", parameters);
                         if (decimal.TryParse(myAmt, NumberStyles.Number, new CultureInfo("en-US").NumberFormat, out var myDecimal)
-                            && Math.Round(order.OrderTotal, 2) == myDecimal)
+                            && Math.Round(_payflowProSettings.SupportMultiCurrency ? order.OrderTotal * order.CurrencyRate : order.OrderTotal, 2, MidpointRounding.AwayFromZero) == myDecimal)
                         {
                             //Yes, all correct
                             //Add order note 

@@ -108,7 +108,7 @@ public class PayflowProHelper
 
             var HttpWReq = (HttpWebRequest)WebRequest.Create(gatewayUrl);
             HttpWReq.Method = "POST";
-            HttpWReq.ContentLength = data.Length;
+            HttpWReq.ContentLength = Encoding.UTF8.GetByteCount(data);
             HttpWReq.ContentType = "text/namevalue";
 
             using (StreamWriter streamWriter = new StreamWriter(await HttpWReq.GetRequestStreamAsync()))
