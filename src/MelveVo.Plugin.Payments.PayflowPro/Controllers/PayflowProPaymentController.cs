@@ -140,15 +140,14 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                 await LogMessageWithZENDATRAAsync("GetNopOrderAsync");
 
             var cart = await _shoppingCartService.GetShoppingCartAsync(customer: await _workContext.GetCurrentCustomerAsync(), shoppingCartType: ShoppingCartType.ShoppingCart, storeId: (await _storeContext.GetCurrentStoreAsync()).Id);
-            var leCart = cart;
 
-            if (!leCart.Any())
+            if (!cart.Any())
             {
                 errorMessages.Add(await _localizationService.GetResourceAsync("Payment.PayflowPro.Message.EmptyCart"));
                 return (null, errorMessages);
             }
 
-            var (shoppingCartTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(leCart);
+            var (shoppingCartTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
 
             if (!shoppingCartTotal.HasValue)
             {
@@ -170,11 +169,8 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
 
                 var processPaymentRequest = new ProcessPaymentRequest();
 
-                var store2 = await _storeContext.GetCurrentStoreAsync();
-                processPaymentRequest.StoreId = store2.Id;
-
-                var currentCustomer2 = await _workContext.GetCurrentCustomerAsync();
-                processPaymentRequest.CustomerId = currentCustomer2.Id;
+                processPaymentRequest.StoreId = storeId;
+                processPaymentRequest.CustomerId = currentCustomer.Id;
                 processPaymentRequest.PaymentMethodSystemName = PayflowProDefaults.SystemName;
                 processPaymentRequest.OrderGuid = orderGuid;
 
@@ -364,7 +360,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
         /// <returns>View with the error message</returns>
         public IActionResult ErrorMessageString(string errorMessage)
         {
-            var model = new ErrorMessageModel() { };
+            var model = new ErrorMessageModel();
             model.Warnings.Add(errorMessage);
             return View(GetViewPath("PaymentInfo"), model);
         }
