@@ -343,21 +343,21 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
                     {PayflowProDefaults.OrderGuidFieldName , order.OrderGuid.ToString() }
                     };
 
-        var secureTokenResponce = await PayflowProHelper.PayflowProCallAsync("D", requestArray, payflowproSetting);
+        var captureResponce = await PayflowProHelper.PayflowProCallAsync("D", requestArray, payflowproSetting);
 
-        await order.SavePayflowProResponceAsync(secureTokenResponce);
+        await order.SavePayflowProResponceAsync(captureResponce);
 
 
-        if (!string.IsNullOrWhiteSpace(secureTokenResponce.Error))
+        if (!string.IsNullOrWhiteSpace(captureResponce.Error))
         {
-            result.AddError(secureTokenResponce.Error);
+            result.AddError(captureResponce.Error);
         }
         else
         {
             result.NewPaymentStatus = PaymentStatus.Paid;
 
-            result.CaptureTransactionId = secureTokenResponce.ResponseValueCollection["PNREF"];
-            result.CaptureTransactionResult = secureTokenResponce.ResponseValueCollection["RESULT"];
+            result.CaptureTransactionId = captureResponce.ResponseValueCollection["PNREF"];
+            result.CaptureTransactionResult = captureResponce.ResponseValueCollection["RESULT"];
         }
 
         return result;
@@ -392,14 +392,14 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
                     { "VERBOSITY", "HIGH" }
         };
 
-        var secureTokenResponce = await PayflowProHelper.PayflowProCallAsync("C", requestArray, payflowproSetting);
+        var refundResponce = await PayflowProHelper.PayflowProCallAsync("C", requestArray, payflowproSetting);
 
-        await order.SavePayflowProResponceAsync(secureTokenResponce);
+        await order.SavePayflowProResponceAsync(refundResponce);
 
 
-        if (!string.IsNullOrWhiteSpace(secureTokenResponce.Error))
+        if (!string.IsNullOrWhiteSpace(refundResponce.Error))
         {
-            result.AddError(secureTokenResponce.Error);
+            result.AddError(refundResponce.Error);
         }
         else
         {
@@ -448,13 +448,13 @@ public class PayflowProProcessor : BasePlugin, IPaymentMethod
                     {PayflowProDefaults.OrderGuidFieldName , order.OrderGuid.ToString() }
         };
 
-        var secureTokenResponce = await PayflowProHelper.PayflowProCallAsync("V", requestArray, payflowproSetting);
+        var voidResponce = await PayflowProHelper.PayflowProCallAsync("V", requestArray, payflowproSetting);
 
-        await order.SavePayflowProResponceAsync(secureTokenResponce);
+        await order.SavePayflowProResponceAsync(voidResponce);
 
-        if (!string.IsNullOrWhiteSpace(secureTokenResponce.Error))
+        if (!string.IsNullOrWhiteSpace(voidResponce.Error))
         {
-            result.AddError(secureTokenResponce.Error);
+            result.AddError(voidResponce.Error);
         }
         else
         {

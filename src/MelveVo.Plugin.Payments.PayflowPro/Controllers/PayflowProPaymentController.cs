@@ -246,8 +246,8 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                 }
 
                 //Get your order identifier for your system 
-                var temp = GetValueBykey("USER1", parameters);
-                if (Guid.TryParse(temp, out var myOrderGuid))
+                var myOrderGuidText = GetValueBykey("USER1", parameters);
+                if (Guid.TryParse(myOrderGuidText, out var myOrderGuid))
                 {
                     NopOrder order = null;
 
@@ -268,7 +268,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                     
                     if (order == null)
                     {
-                        errorMessages.Add(string.Format(await _localizationService.GetResourceAsync("Payment.PayflowPro.Message.OrderNotFound"), temp));
+                        errorMessages.Add(string.Format(await _localizationService.GetResourceAsync("Payment.PayflowPro.Message.OrderNotFound"), myOrderGuidText));
                         return (errorMessages, myOrderId);
                     }
 
@@ -340,7 +340,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                 }
                 else
                 {
-                    errorMessages.Add(string.Format(await _localizationService.GetResourceAsync("Payment.PayflowPro.Message.OrderNotFound"), temp));
+                    errorMessages.Add(string.Format(await _localizationService.GetResourceAsync("Payment.PayflowPro.Message.OrderNotFound"), myOrderGuidText));
                     return (errorMessages, myOrderId);
                 }
             }
