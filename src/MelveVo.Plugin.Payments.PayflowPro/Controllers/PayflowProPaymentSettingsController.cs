@@ -139,7 +139,7 @@ namespace MelveVo.Plugin.Payments.PayflowPro.Controllers
                 AdditionalFeePercentage = payflowproPaymentSettings.AdditionalFeePercentage,
                 SkipPaymentInfo = payflowproPaymentSettings.SkipPaymentInfo,
 
-                ReturnUrl = $"{storeUrlStore}{"Plugins/PaymentPayflowPro/ReturnHandler/"}".ToLower(),
+                ReturnUrl = $"{storeUrlStore}Plugins/PaymentPayflowPro/ReturnHandler/".ToLower(),
 
                 showDebugInfo = payflowproPaymentSettings.showDebugInfo,
                 SerialNumber = payflowproPaymentSettings.SerialNumber,  

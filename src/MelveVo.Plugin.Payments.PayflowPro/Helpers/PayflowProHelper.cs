@@ -141,9 +141,9 @@ public class PayflowProHelper
             if (payflowProSettings.showDebugInfo)
             {
                 logVariable.AppendLine($"Request List Values:");
-                foreach (var key in responseNameValueCollections)
+                foreach (string key in responseNameValueCollections)
                 {
-                    logVariable.AppendLine($"           Param name: [{key}] Value: [{responseNameValueCollections[(string)key]}]");
+                    logVariable.AppendLine($"           Param name: [{key}] Value: [{responseNameValueCollections[key]}]");
                 }
             }
 
